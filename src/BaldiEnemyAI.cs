@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -687,6 +686,36 @@ public partial class BaldiEnemyAI : EnemyAI
 	}
 
 	#region RPCs
+	[Rpc(SendTo.Everyone)]
+	private void SetStateRpc(State newState)
+	{
+		currentState = newState;
+		// Only a chase keeps the priority of the noise it follows.
+		if (newState != State.Chasing) currentNoisePriority = 0f;
+	}
+
+	/// <summary>
+	/// Only Roaming and Chasing listen; Attacking already has a player in sight. The noise's
+	/// priority falls off with its distance over its range, and a chase is only turned toward a
+	/// noise of at least the priority it follows.
+	/// </summary>
+	[Rpc(SendTo.Owner)]
+	public void HearNoiseRpc(Vector3 origin, BaldiHearing.NoiseType noise, PlayerControllerB player)
+	{
+		if (currentState != State.Roaming && currentState != State.Chasing) return;
+		NoiseData nData = BaldiHearing.noiseData[noise];
+		float priority = nData.priority * noisePriorityFalloff.Evaluate(Vector3.Distance(transform.position, origin) / nData.range);
+		if (currentState == State.Chasing && priority < currentNoisePriority) return;
+
+		currentNoisePriority = priority;
+		if (player != null) SetTarget(player);
+		targetPosition = GetClosestPointOnNavMesh(origin);
+		SetStateRpc(State.Chasing);
+		if (Random.Range(0f, 1f) < nData.quoteChance) {
+			StartTalkingClientRpc(4, Random.Range(0, aud_hear.Length));
+		}
+	}
+
 	[Rpc(SendTo.Everyone)]
 	public void SetIsKillingRpc(int buzzAudIndex)
 	{

@@ -69,7 +69,7 @@ public class BaldiHearing : NetworkBehaviour {
     /// Tells every Baldi in range about a noise. Only PlayerSpeak is rate-limited, per Baldi, by
     /// its own debounce.
     /// </summary>
-    public static void ActivateNoise(Vector3 origin, NoiseType noise, PlayerControllerB player) {
+    public static void ActivateNoise(Vector3 origin, NoiseType noise, PlayerControllerB player = null) {
         NoiseData nData = noiseData[noise];
 
         foreach (BaldiEnemyAI baldi in UnityEngine.Object.FindObjectsOfType<BaldiEnemyAI>())

@@ -4,7 +4,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using Dawn;
-using Dawn.Utility;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
@@ -15,7 +14,7 @@ namespace BaldiPlus;
 public static class BaldiPlusKeys {
     public static readonly NamespacedKey<DawnEnemyInfo> BaldiEnemy = NamespacedKey<DawnEnemyInfo>.From("mitarel_baldiplus", "baldi");
 }
-[BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
+[BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
 [BepInDependency("com.github.teamxiaolan.dawnlib", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("com.rune580.LethalCompanyInputUtils", BepInDependency.DependencyFlags.HardDependency)]
 public class BaldiPlus : BaseUnityPlugin {
@@ -75,13 +74,13 @@ public class BaldiPlus : BaseUnityPlugin {
 
         Patch();
 
-        Logger.LogInfo($"{PluginInfo.PLUGIN_GUID} v{PluginInfo.PLUGIN_VERSION} has loaded!");
+        Logger.LogInfo($"{MyPluginInfo.PLUGIN_GUID} v{MyPluginInfo.PLUGIN_VERSION} has loaded!");
     }
 
     internal static void Patch() {
         // Reuses the existing Harmony instance, so calling Patch again does not make a second one
         // with the same id.
-        Harmony ??= new Harmony(PluginInfo.PLUGIN_GUID);
+        Harmony ??= new Harmony(MyPluginInfo.PLUGIN_GUID);
 
         Logger.LogDebug("Patching...");
 
@@ -93,7 +92,7 @@ public class BaldiPlus : BaseUnityPlugin {
     internal static void Unpatch() {
         Logger.LogDebug("Unpatching...");
 
-        Harmony?.UnpatchSelf();
+        Harmony?.UnpatchAll(Harmony.Id);
 
         Logger.LogDebug("Finished unpatching!");
     }

@@ -4,7 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Unity.Netcode;
-using BaldiPlus.Enemy;
+using static BaldiPlus.BaldiPlus;
 
 namespace BaldiPlus
 {
@@ -215,6 +215,12 @@ namespace BaldiPlus
             {
                 Logger.LogDebug("    " + q.ToString());
             }
+        }
+
+        [Rpc(SendTo.Everyone)]
+        void UpdateStateRpc(State newState)
+        {
+            currentState = newState;
         }
 
         [ServerRpc(RequireOwnership = false)]

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using BaldiPlus.Netcode;
 using BaldiPlus.UI;
 using GameNetcodeStuff;
 using HarmonyLib;

@@ -1,4 +1,3 @@
-using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

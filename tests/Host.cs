@@ -1,0 +1,51 @@
+// Does the game's part for the tests: one load of the plugins through the stand-in loader for the
+// whole run (BaldiPlus.Awake runs once per process), and a fresh round for each test.
+using System;
+using System.IO;
+using System.Reflection;
+using BaldiPlus;
+using BaldiPlus.UI;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Host
+{
+    public static readonly string ConfigFile;
+
+    static Host()
+    {
+        // The player's config already holds an edited spawn weight before the first start.
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "baldiplus-tests-" + Guid.NewGuid());
+        ConfigFile = Path.Combine(Paths.ConfigPath, "mitarel.baldiplus.cfg");
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.WriteAllText(ConfigFile, "[General]\nBaldi Spawn Weight = 7\n");
+        Chainloader.Start(AppContext.BaseDirectory);
+    }
+
+    public static void Load() { }
+
+    /// <summary>A new round with its players, after the HUD has started; Baldi is spawned at the position given.</summary>
+    public static BaldiEnemyAI Round(Vector3 baldiAt, int players = 1, int seed = 1)
+    {
+        Load();
+        NotebookMinigame.inMinigame = false;
+        BaldiEnemyAI.inKillAnimClient = false;
+        UnityEngine.Random.InitState(seed);
+        RoundSetup.Create(players);
+        var baldi = (BaldiEnemyAI)RoundManager.Instance.SpawnInsideEnemy(baldiAt);
+        Engine.Step(0.02f);
+        return baldi;
+    }
+
+    public static GameNetcodeStuff.PlayerControllerB Player(int index = 0) => StartOfRound.Instance.allPlayerScripts[index];
+
+    public static T Get<T>(object target, string field) =>
+        (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+    public static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    public static BaldiEnemyAI.State State(BaldiEnemyAI baldi) => Get<BaldiEnemyAI.State>(baldi, "currentState");
+}
