@@ -28,7 +28,7 @@ static class Host
 
     public static void Load() { }
 
-    /// <summary>A new round with its players, after the HUD has started; Baldi is spawned at the position given.</summary>
+    /// <summary>A new round with its players and Baldi spawned at the position given; no frame has run yet.</summary>
     public static BaldiEnemyAI Round(Vector3 baldiAt, int players = 1, int seed = 1)
     {
         Load();
@@ -36,9 +36,7 @@ static class Host
         BaldiEnemyAI.inKillAnimClient = false;
         UnityEngine.Random.InitState(seed);
         RoundSetup.Create(players);
-        var baldi = (BaldiEnemyAI)RoundManager.Instance.SpawnInsideEnemy(baldiAt);
-        Engine.Step(0.02f);
-        return baldi;
+        return (BaldiEnemyAI)RoundManager.Instance.SpawnInsideEnemy(baldiAt);
     }
 
     public static GameNetcodeStuff.PlayerControllerB Player(int index = 0) => StartOfRound.Instance.allPlayerScripts[index];
@@ -48,4 +46,11 @@ static class Host
     public static void Set(object target, string field, object value) =>
         target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
     public static BaldiEnemyAI.State State(BaldiEnemyAI baldi) => Get<BaldiEnemyAI.State>(baldi, "currentState");
+
+    /// <summary>Baldi as the end of his count leaves him: roaming, standing still.</summary>
+    public static void Anger(BaldiEnemyAI baldi)
+    {
+        typeof(BaldiEnemyAI).GetMethod("SetStateRpc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(baldi, new object[] { BaldiEnemyAI.State.Roaming });
+        baldi.agent.speed = 0;
+    }
 }
