@@ -39,6 +39,45 @@ static class Host
         return (BaldiEnemyAI)RoundManager.Instance.SpawnInsideEnemy(baldiAt);
     }
 
+    /// <summary>
+    /// A round with an angry Baldi far off and a notebook he dropped, put 1.5 m in front of
+    /// player 0.
+    /// </summary>
+    public static NotebookPickup Notebook(out BaldiEnemyAI baldi, int players = 1)
+    {
+        baldi = Round(new Vector3(0, 0, 300), players);
+        Engine.Step(0.02f);
+        Anger(baldi);
+        baldi.SpawnNotebook();
+        NotebookPickup notebook = UnityEngine.Object.FindObjectOfType<NotebookPickup>();
+        notebook.transform.position = new Vector3(0, 0.5f, 1.5f);
+        Engine.Step(0.02f);
+        return notebook;
+    }
+
+    public static NotebookMinigame Pad => UnityEngine.Object.FindObjectOfType<NotebookMinigame>();
+    public static string Text(NotebookMinigame pad, string field) => Get<TMPro.TextMeshProUGUI>(pad, field).text;
+
+    /// <summary>Presses a key for one frame and lets it go the next.</summary>
+    public static void Key(string name)
+    {
+        UnityEngine.InputSystem.Keyboard.current[name].Press();
+        Engine.Step(0.02f);
+        UnityEngine.InputSystem.Keyboard.current[name].Release();
+        Engine.Step(0.02f);
+    }
+
+    public static void Type(string text)
+    {
+        foreach (char c in text) Key(c.ToString());
+    }
+
+    public static string Answer(NotebookPickup notebook, int question)
+    {
+        NotebookPickup.QuestionObject q = notebook.questions[question];
+        return (q.equationOperator == NotebookPickup.Operators.Addition ? q.num1 + q.num2 : q.num1 - q.num2).ToString();
+    }
+
     public static GameNetcodeStuff.PlayerControllerB Player(int index = 0) => StartOfRound.Instance.allPlayerScripts[index];
 
     public static T Get<T>(object target, string field) =>
