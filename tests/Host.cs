@@ -78,6 +78,16 @@ static class Host
         return (q.equationOperator == NotebookPickup.Operators.Addition ? q.num1 + q.num2 : q.num1 - q.num2).ToString();
     }
 
+    /// <summary>What the plugins log while the action runs.</summary>
+    public static string Log(Action action)
+    {
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try { action(); }
+        finally { Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }); }
+        return output.ToString();
+    }
+
     public static GameNetcodeStuff.PlayerControllerB Player(int index = 0) => StartOfRound.Instance.allPlayerScripts[index];
 
     public static T Get<T>(object target, string field) =>

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using BaldiPlus;
@@ -50,11 +49,8 @@ public class StartTests
     {
         Host.Load();
         BaldiPlus.BaldiPlus loaded = BaldiPlus.BaldiPlus.Instance;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try { Chainloader.LoadPlugins(new[] { typeof(DawnLibPlugin), typeof(BaldiPlus.BaldiPlus) }); }
-        finally { Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }); }
-        Assert.Contains("Could not load [BaldiPlus 1.0.0] because it has missing dependencies: com.rune580.LethalCompanyInputUtils", output.ToString());
+        string log = Host.Log(() => Chainloader.LoadPlugins(new[] { typeof(DawnLibPlugin), typeof(BaldiPlus.BaldiPlus) }));
+        Assert.Contains("Could not load [BaldiPlus 1.0.0] because it has missing dependencies: com.rune580.LethalCompanyInputUtils", log);
         Assert.Same(loaded, BaldiPlus.BaldiPlus.Instance);
     }
 }
