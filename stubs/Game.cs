@@ -39,7 +39,6 @@ namespace GameNetcodeStuff
         public Transform thisPlayerBody, playerEye;
         public SkinnedMeshRenderer thisPlayerModelArms;
         public GrabbableObject currentlyHeldObjectServer;
-        public CauseOfDeath causeOfDeath;
         public PlayerActions playerActions = new PlayerActions();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -112,7 +111,6 @@ namespace GameNetcodeStuff
         {
             if (isPlayerDead || !AllowPlayerDeath()) return;
             isPlayerDead = true;
-            this.causeOfDeath = causeOfDeath;
         }
 
         /// <summary>Whether the position lies within the camera's view cone and range.</summary>
@@ -139,7 +137,7 @@ public class EnemyAI : NetworkBehaviour
     public Animator creatureAnimator;
     public Transform eye;
     public PlayerControllerB targetPlayer;
-    public bool isOutside, isEnemyDead;
+    public bool isOutside;
     public float AIIntervalTime = 0.2f, pathDistance;
     public Vector3 destination, serverPosition;
     private float nextAIInterval;
@@ -148,7 +146,6 @@ public class EnemyAI : NetworkBehaviour
 
     public virtual void Update()
     {
-        if (isEnemyDead) return;
         if (IsOwner && (nextAIInterval -= Time.deltaTime) <= 0)
         {
             nextAIInterval += AIIntervalTime;
@@ -206,7 +203,7 @@ public class EnemyAI : NetworkBehaviour
     public PlayerControllerB MeetsStandardPlayerCollisionConditions(Collider other)
     {
         var player = other.GetComponent<PlayerControllerB>();
-        return !isEnemyDead && PlayerIsTargetable(player) ? player : null;
+        return PlayerIsTargetable(player) ? player : null;
     }
 
     public void ChangeEnemyOwnerServerRpc(ulong clientId) => NetworkObject.ChangeOwnership(clientId);

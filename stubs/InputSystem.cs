@@ -9,13 +9,12 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl
     {
         private int pressFrame = -1, releaseFrame = -1;
-        public bool isPressed { get; private set; }
         public bool wasPressedThisFrame => pressFrame == Time.frameCount;
         public bool wasReleasedThisFrame => releaseFrame == Time.frameCount;
 
-        /// <summary>The host holds the button down from the coming frame on.</summary>
-        public void Press() { isPressed = true; pressFrame = Time.frameCount; }
-        public void Release() { isPressed = false; releaseFrame = Time.frameCount; }
+        /// <summary>The host presses or lets go of the button in the coming frame.</summary>
+        public void Press() => pressFrame = Time.frameCount;
+        public void Release() => releaseFrame = Time.frameCount;
     }
 
     public class KeyControl : ButtonControl { }

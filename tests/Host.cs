@@ -39,15 +39,19 @@ static class Host
         return (BaldiEnemyAI)RoundManager.Instance.SpawnInsideEnemy(baldiAt);
     }
 
-    /// <summary>
-    /// A round with an angry Baldi far off and a notebook he dropped, put 1.5 m in front of
-    /// player 0.
-    /// </summary>
-    public static NotebookPickup Notebook(out BaldiEnemyAI baldi, int players = 1)
+    /// <summary>A round in which Baldi, 300 m off and out of sight, is already angry.</summary>
+    public static BaldiEnemyAI AngryRound(int players = 1)
     {
-        baldi = Round(new Vector3(0, 0, 300), players);
+        BaldiEnemyAI baldi = Round(new Vector3(0, 0, 300), players);
         Engine.Step(0.02f);
         Anger(baldi);
+        return baldi;
+    }
+
+    /// <summary>An angry round with a notebook Baldi dropped, put 1.5 m in front of player 0.</summary>
+    public static NotebookPickup Notebook(out BaldiEnemyAI baldi, int players = 1)
+    {
+        baldi = AngryRound(players);
         baldi.SpawnNotebook();
         NotebookPickup notebook = UnityEngine.Object.FindObjectOfType<NotebookPickup>();
         notebook.transform.position = new Vector3(0, 0.5f, 1.5f);

@@ -15,10 +15,8 @@ public class NotebookTests
     [Fact]
     public void NotebooksAppearAtAngryBaldiSlowerForEachOnTheMapWithCoverAndQuestions()
     {
-        BaldiEnemyAI baldi = Host.Round(new Vector3(0, 0, 300));
+        BaldiEnemyAI baldi = Host.AngryRound();
         Host.Player().transform.position = new Vector3(0, 0, -5000);
-        Engine.Step(0.02f);
-        Host.Anger(baldi);
         var spawned = new List<float>();
         while (spawned.Count < 2)
         {
@@ -220,8 +218,7 @@ public class NotebookTests
     [Fact]
     public void CreditPopupSitsBesideTheQuickMenuAndCountsUpTheBonusesFromTheTerminal()
     {
-        Host.Round(new Vector3(0, 0, 300));
-        Engine.Step(0.02f);
+        Host.AngryRound();
         Transform hud = HUDManager.Instance.HUDContainer.transform.parent;
         Assert.Equal(new[] { "HUDContainer", "CompanyCreditsPopup(Clone)", "QuickMenu" }, Enumerable.Range(0, hud.childCount).Select(i => hud.GetChild(i).name));
         CreditCounter popup = CreditCounter.Instance;
@@ -249,11 +246,7 @@ public class NotebookTests
     [Fact]
     public void PraiseStopsBaldiForItsLengthAndARepeatRestartsTheWait()
     {
-        BaldiEnemyAI baldi = Host.Round(new Vector3(0, 0, 300));
-        Host.Player().transform.position = new Vector3(0, 0, -5000);
-        Engine.Step(0.02f);
-        Host.Anger(baldi);
-        Host.Set(baldi, "targetPosition", new Vector3(0, 0, 0));
+        BaldiEnemyAI baldi = Host.AngryRound();
         baldi.PlayPraise();
         Vector3 at = baldi.transform.position;
         Assert.Contains(baldi.audSrc_voice.clip, baldi.aud_praise);
