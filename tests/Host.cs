@@ -60,6 +60,14 @@ static class Host
     }
 
     public static NotebookMinigame Pad => UnityEngine.Object.FindObjectOfType<NotebookMinigame>();
+
+    /// <summary>Player 0 interacts with the notebook he faces, and the pad starts.</summary>
+    public static NotebookMinigame OpenPad()
+    {
+        Player().Interact_performed(default);
+        Engine.Step(0.02f);
+        return Pad;
+    }
     public static string Text(NotebookMinigame pad, string field) => Get<TMPro.TextMeshProUGUI>(pad, field).text;
 
     /// <summary>Presses a key for one frame and lets it go the next.</summary>

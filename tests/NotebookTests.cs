@@ -39,9 +39,7 @@ public class NotebookTests
     public void PadOpensForOnePlayerAtATimeAndEditsTheAnswer()
     {
         NotebookPickup notebook = Host.Notebook(out _, players: 2);
-        Host.Player().Interact_performed(default);
-        NotebookMinigame pad = Host.Pad;
-        Engine.Step(0.02f);
+        NotebookMinigame pad = Host.OpenPad();
         Assert.True(NotebookMinigame.inMinigame);
         Assert.Same(HUDManager.Instance.HUDContainer.transform.parent, pad.transform.parent);
         NotebookPickup.QuestionObject q = notebook.questions[0];
@@ -68,9 +66,7 @@ public class NotebookTests
         player.sprintMeter = 0.2f;
         Host.Set(baldi, "anger", 3f);
         Terminal terminal = Object.FindObjectOfType<Terminal>();
-        player.Interact_performed(default);
-        NotebookMinigame pad = Host.Pad;
-        Engine.Step(0.02f);
+        NotebookMinigame pad = Host.OpenPad();
         Host.Type(Host.Answer(notebook, 0));
         Host.Key("enter");
         Assert.Same(Host.Get<Sprite>(pad, "spr_correct"), Host.Get<Image[]>(pad, "resultImages")[0].sprite);
@@ -96,8 +92,7 @@ public class NotebookTests
         {
             notebook = Host.Notebook(out _);
             Host.Player().sprintMeter = 0.2f;
-            Host.Player().Interact_performed(default);
-            Engine.Step(0.02f);
+            Host.OpenPad();
             for (int i = 0; i < 3; i++) { Host.Type(Host.Answer(notebook, i)); Host.Key("enter"); }
             Assert.Equal(60, Object.FindObjectOfType<Terminal>().groupCredits);
             Assert.True(Host.Player().sprintMeter < 0.5f);
@@ -114,9 +109,7 @@ public class NotebookTests
     {
         NotebookPickup notebook = Host.Notebook(out BaldiEnemyAI baldi);
         float anger = Host.Get<float>(baldi, "anger");
-        Host.Player().Interact_performed(default);
-        NotebookMinigame pad = Host.Pad;
-        Engine.Step(0.02f);
+        NotebookMinigame pad = Host.OpenPad();
         Host.Type(Host.Answer(notebook, 0) + "1");
         Host.Key("enter");
         Assert.Same(Host.Get<Sprite>(pad, "spr_incorrect"), Host.Get<Image[]>(pad, "resultImages")[0].sprite);
@@ -138,8 +131,7 @@ public class NotebookTests
         PlayerControllerB player = Host.Player();
         void Open(int question)
         {
-            player.Interact_performed(default);
-            Engine.Step(0.02f);
+            Host.OpenPad();
             Assert.True(NotebookMinigame.inMinigame);
             Assert.StartsWith($"Solve Math Q{question}", Host.Text(Host.Pad, "text_question"));
         }
@@ -181,9 +173,7 @@ public class NotebookTests
         try
         {
             PlayerControllerB player = Host.Player();
-            player.Interact_performed(default);
-            Engine.Step(0.02f);
-            NotebookMinigame pad = Host.Pad;
+            NotebookMinigame pad = Host.OpenPad();
             InputAction look = player.playerActions.Movement.Look;
             Transform cursor = Host.Get<GameObject>(pad, "cursor").transform;
             void Click(string button, Vector2 at)
@@ -266,19 +256,14 @@ public class NotebookTests
     public void ExitHintShowsTheBoundKeyWhichClosesThePad()
     {
         Host.Notebook(out _);
-        PlayerControllerB player = Host.Player();
-        player.Interact_performed(default);
-        Engine.Step(0.02f);
-        Assert.Equal("Exit [Q]", Host.Text(Host.Pad, "text_exitControls"));
+        Assert.Equal("Exit [Q]", Host.Text(Host.OpenPad(), "text_exitControls"));
         Host.Key("q");
         Engine.Run(1.5f);
 
         InputUtilsCompat.input_nb_exit.ApplyBindingOverride("<Keyboard>/x");
         try
         {
-            player.Interact_performed(default);
-            Engine.Step(0.02f);
-            Assert.Equal("Exit [X]", Host.Text(Host.Pad, "text_exitControls"));
+            Assert.Equal("Exit [X]", Host.Text(Host.OpenPad(), "text_exitControls"));
             Host.Key("q");
             Assert.True(NotebookMinigame.inMinigame);
             Host.Key("x");

@@ -139,8 +139,7 @@ public class PlayerTests
     {
         Host.Notebook(out _);
         PlayerControllerB player = Host.Player();
-        player.Interact_performed(default);
-        Engine.Step(0.02f);
+        Host.OpenPad();
         player.transform.rotation = Quaternion.Euler(0, 180, 0);
         Assert.All(TryEveryInput(player), Assert.False);
         player.isHoldingInteract = true;
@@ -167,7 +166,7 @@ public class PlayerTests
         try
         {
             Host.Notebook(out _);
-            Host.Player().Interact_performed(default);
+            Host.OpenPad();
             Host.Player().sprintMeter = 0.5f;
             Engine.Run(1);
             Assert.True(NotebookMinigame.inMinigame);
