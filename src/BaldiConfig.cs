@@ -26,7 +26,7 @@ namespace BaldiPlus {
 
         public BaldiConfig(ConfigFile cfg) {
             // Saving is suspended while binding so the twelve Bind calls below do not each write
-            // the config file; it is switched back on at the end of the constructor.
+            // the config file; it is written once and switched back on at the end of the constructor.
             cfg.SaveOnConfigSet = false;
 
             baldiSpawnWeight = cfg.Bind(
@@ -108,9 +108,10 @@ namespace BaldiPlus {
                 $"The amount of bonus credits awarded when successfully completing a notebook.\n(Doesn't contribute to the quota)\n(Set to 0 to disable the credit bonus)"
             );
 
-            // Turned back on only after every entry is bound, so later changes to any entry are
-            // written to disk as usual. If a Bind call above throws, this line is never reached
-            // and saving stays off.
+            // Written once after every entry is bound, then saving is turned back on so later
+            // changes to any entry are written to disk as usual. If a Bind call above throws,
+            // these lines are never reached and saving stays off.
+            cfg.Save();
             cfg.SaveOnConfigSet = true;
         }
     }

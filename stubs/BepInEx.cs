@@ -155,13 +155,7 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         private readonly Dictionary<(string, string), string> fileValues = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        private bool saveOnConfigSet = true;
-
-        public bool SaveOnConfigSet
-        {
-            get => saveOnConfigSet;
-            set { saveOnConfigSet = value; Changed(); }
-        }
+        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -188,7 +182,7 @@ namespace BepInEx.Configuration
 
         internal void Changed()
         {
-            if (saveOnConfigSet) Save();
+            if (SaveOnConfigSet) Save();
         }
 
         public void Save()
