@@ -26,7 +26,7 @@ namespace BaldiPlus {
 
         public BaldiConfig(ConfigFile cfg) {
             // Saving is suspended while binding so the twelve Bind calls below do not each write
-            // the config file; it is written once and switched back on at the end of the constructor.
+            // the config file; it is written once at the end, then saving is turned back on.
             cfg.SaveOnConfigSet = false;
 
             baldiSpawnWeight = cfg.Bind(
