@@ -213,7 +213,8 @@ public partial class BaldiEnemyAI : EnemyAI
 	public void ModifyAnger(float change) 
 		=> anger = System.Math.Max(anger + change, 0.75f);
 
-	public void SpawnNotebook()
+	[Rpc(SendTo.Server)]
+	public void SpawnNotebookRpc()
 	{
 		GameObject obj = Instantiate(notebookPrefab, RoundManager.Instance.mapPropsContainer.transform);
 		NotebookPickup notebook = obj.GetComponent<NotebookPickup>();
@@ -679,7 +680,7 @@ public partial class BaldiEnemyAI : EnemyAI
 					// Adding the interval instead of assigning it carries any overshoot into the
 					// next cycle.
 					notebookTimer += notebookSpawnInterval;
-					SpawnNotebook();
+					SpawnNotebookRpc();
 				}
 			}
 		}

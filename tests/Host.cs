@@ -52,7 +52,7 @@ static class Host
     public static NotebookPickup Notebook(out BaldiEnemyAI baldi, int players = 1)
     {
         baldi = AngryRound(players);
-        baldi.SpawnNotebook();
+        baldi.SpawnNotebookRpc();
         NotebookPickup notebook = UnityEngine.Object.FindObjectOfType<NotebookPickup>();
         notebook.transform.position = new Vector3(0, 0.5f, 1.5f);
         Engine.Step(0.02f);
