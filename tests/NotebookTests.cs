@@ -127,7 +127,7 @@ public class NotebookTests
     [Fact]
     public void ExitKeyWalkingAwayDeathAndKillCloseThePadEarlyAndProgressIsKept()
     {
-        NotebookPickup notebook = Host.Notebook(out _);
+        NotebookPickup notebook = Host.Notebook(out BaldiEnemyAI baldi);
         PlayerControllerB player = Host.Player();
         void Open(int question)
         {
@@ -140,6 +140,17 @@ public class NotebookTests
         Host.Key("enter");
         Host.Key("q");
         Assert.False(NotebookMinigame.inMinigame);
+
+        // A pad that is fading out does not close the one opened next, away from its notebook.
+        baldi.SpawnNotebookRpc();
+        Object.FindObjectsOfType<NotebookPickup>().Single(n => n != notebook).transform.position = new Vector3(0, 0.5f, 11.5f);
+        player.transform.position = new Vector3(0, 0, 10);
+        Engine.Step(0.02f);
+        Host.OpenPad();
+        Engine.Step(0.02f);
+        Assert.True(NotebookMinigame.inMinigame);
+        Host.Key("q");
+        player.transform.position = Vector3.zero;
         Engine.Run(1.5f);
 
         Open(2);

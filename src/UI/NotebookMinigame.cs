@@ -228,6 +228,9 @@ namespace BaldiPlus.UI
 
         public void ExitPress()
         {
+            if (!canInteract)
+                return;
+
             // The server is told before local teardown, and the notebook reference is still needed
             // for that call.
             notebook.CloseNotebookEarlyServerRpc(player.actualClientId);
