@@ -242,6 +242,13 @@ public class NotebookTests
         Assert.True(animator.GetBool("PanelActive"));
         Engine.Run(0.5f);
         Assert.False(animator.GetBool("PanelActive"));
+
+        // A bonus that comes while the last one is still counted up adds to what is left of it.
+        popup.PlayCreditsAnim(100);
+        Engine.Run(0.6f);
+        popup.PlayCreditsAnim(10);
+        Engine.Run(1.5f);
+        Assert.Equal("170", Total());
     }
 
     [Fact]

@@ -102,8 +102,9 @@ namespace BaldiPlus.UI
         {
             addingCredits = false;
             creditsToAdd += newCreditBonus;
-            // Bonuses gathered before this event all go into one count-up.
-            target = newCreditBonus + totalCredits;
+            // Bonuses gathered before this event all go into one count-up, on top of what is
+            // still being counted.
+            target += newCreditBonus;
             newCreditBonus = 0;
         }
 
