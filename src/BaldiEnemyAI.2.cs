@@ -264,6 +264,8 @@ namespace BaldiPlus
         [Rpc(SendTo.Everyone)]
         private void StartCountingRpc()
         {
+            // Touches that arrive from several clients at once start one count.
+            if (taggedPlayer) { return; }
             taggedPlayer = true;
             agent.speed = 0f;
             StartTalking(aud_startCounting);
@@ -318,8 +320,9 @@ namespace BaldiPlus
 
             PlayerControllerB player = MeetsStandardPlayerCollisionConditions(other, false, false);
             // The first touch while inviting starts the countdown; taggedPlayer stays true
-            // afterwards, so inviting never restarts it.
-            if (currentState == State.Inviting && !taggedPlayer)
+            // afterwards, so inviting never restarts it. Only the touched player's own client
+            // sends it.
+            if (currentState == State.Inviting && !taggedPlayer && player != null && player.IsOwner)
             {
                 StartCountingRpc();
             }

@@ -248,10 +248,13 @@ public partial class BaldiEnemyAI : EnemyAI
 	[Rpc(SendTo.Everyone)]
 	private void StartCountingRpc()
 	{
+		// Touches that arrive from several clients at once start one count.
+		if (taggedPlayer) return;
 		taggedPlayer = true;
 		agent.speed = 0;
 		StartTalking(aud_startCounting);
-		if (IsOwner) {
+		// The server runs the count, since only it can send the count lines to every client.
+		if (IsServer) {
 			StartCoroutine(CountingWaitStuff());
 		}
 	}
@@ -301,8 +304,9 @@ public partial class BaldiEnemyAI : EnemyAI
 		if (currentState == State.Counting || currentState == State.Praising) return;
 		PlayerControllerB player = MeetsStandardPlayerCollisionConditions(other);
 
-		// taggedPlayer keeps a second touch from restarting the countdown.
-		if (currentState == State.Inviting && !taggedPlayer) {
+		// taggedPlayer keeps a second touch from restarting the countdown. Only the touched
+		// player's own client tags him.
+		if (currentState == State.Inviting && !taggedPlayer && player != null && player.IsOwner) {
 			StartCountingRpc();
 		}
 

@@ -77,6 +77,16 @@ public class RoundTests
             Assert.Equal(3 + 0.6f, started[1].time - started[0].time, 1);
             Assert.Equal(2 + 1f, Time.time - started[11].time, 1);
             Assert.True(baldi.IsAngry);
+
+            // Another client's player tags him on that client, not here; this client's player
+            // tags him, and the server counts though the other client owns him.
+            baldi = Host.Round(new Vector3(4, 0, 0.5f), players: 2);
+            Engine.Run(1);
+            Assert.Equal(1ul, baldi.OwnerClientId);
+            Assert.False(baldi.audSrc_voice.isPlaying);
+            Host.Player(0).transform.position = baldi.transform.position;
+            Engine.Run(4);
+            Assert.Equal(State.Counting, Host.State(baldi));
         }
         finally { PluginConfig.countingInterval.Value = 2f; }
     }
