@@ -396,10 +396,11 @@ namespace BaldiPlus
         }
 
         [Rpc(SendTo.NotOwner)]
-        public void SyncTargetDataRpc(Vector3 dest, ulong clientID = 999)
+        public void SyncTargetDataRpc(Vector3 dest, float anger, float slapCooldown, ulong clientID = 999)
         {
             // 99 is the value FinaliseTargetChange sends to clear the target; 999 is the default
-            // that leaves the target untouched and only updates the destination.
+            // that leaves the target untouched and only updates the destination. Anger and the
+            // slap cooldown go along, so a client that becomes the owner goes on from them.
             if (clientID == 99)
             {
                 targetPlayer = null;
@@ -409,6 +410,8 @@ namespace BaldiPlus
                 targetPlayer = BaldiPlus.GetPlayerByClientID(clientID);
             }
             targetPosition = dest;
+            this.anger = anger;
+            this.slapCooldown = slapCooldown;
         }
 
         public override void DoAIInterval()
@@ -538,7 +541,7 @@ namespace BaldiPlus
                 }
                 else if (targetPosition != oldTargetPosition)
                 {
-                    SyncTargetDataRpc(targetPosition);
+                    SyncTargetDataRpc(targetPosition, anger, slapCooldown);
                 }
             }
 
@@ -561,7 +564,7 @@ namespace BaldiPlus
             // allPlayerScripts.
             ulong changeOwnerTo = 99;
             if (targetPlayer != null) changeOwnerTo = targetPlayer.actualClientId;
-            SyncTargetDataRpc(targetPosition, changeOwnerTo);
+            SyncTargetDataRpc(targetPosition, anger, slapCooldown, changeOwnerTo);
             if (changeOwnerTo == 99)
             {
                 changeOwnerTo = StartOfRound.Instance.allPlayerScripts[0].actualClientId;

@@ -179,7 +179,7 @@ public partial class BaldiEnemyAI : EnemyAI
 
 	private void SetTarget(PlayerControllerB newTargetPlayer)
 	{
-		// Non-owners return here, including when called from ReplicateTargetRpc.
+		// Non-owners return here; ReplicateTargetRpc sets their targetPlayer itself.
 		if (!IsOwner) return;
 		
 		targetPlayer = newTargetPlayer;
@@ -488,7 +488,7 @@ public partial class BaldiEnemyAI : EnemyAI
 			// 99 is the sentinel for no target; see the reference note above ReplicateTargetRpc.
 			ulong clientIDToReplicate = 99;
 			if (targetPlayer != null) clientIDToReplicate = targetPlayer.actualClientId;
-			ReplicateTargetRpc(targetPosition, clientIDToReplicate);
+			ReplicateTargetRpc(targetPosition, clientIDToReplicate, anger, slapCooldown);
 		}
 		base.DoAIInterval();
 	}
@@ -791,16 +791,19 @@ public partial class BaldiEnemyAI : EnemyAI
 	// 99 = null, anything else = PlayerControllerB.actualClientId
 	#endregion
 
+	// Anger and the slap cooldown go along, so a client that becomes the owner goes on from them.
 	[Rpc(SendTo.NotOwner)]
-	public void ReplicateTargetRpc(Vector3 dest, ulong clientID)
+	public void ReplicateTargetRpc(Vector3 dest, ulong clientID, float anger, float slapCooldown)
 	{
 		if (clientID == 99) {
-			SetTarget(null);
+			targetPlayer = null;
 		} else {
-			SetTarget(GetPlayerByClientID(clientID));
+			targetPlayer = GetPlayerByClientID(clientID);
 		}
 
 		targetPosition = dest;
+		this.anger = anger;
+		this.slapCooldown = slapCooldown;
 	}
 	#endregion
 
