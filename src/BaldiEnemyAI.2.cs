@@ -426,10 +426,7 @@ namespace BaldiPlus
                 if (currentState == State.Praising)
                 {
                     PlayerControllerB[] playersInSight = GetAllPlayersInLineOfSight(360, viewRange, eye);
-                    // This condition checks for Attacking while the state is Praising, so as
-                    // written it is never true and praiseExitState is always set to Attacking
-                    // here.
-                    bool invalidTarget = currentState == State.Attacking && (playersInSight == null || !playersInSight.Contains(targetPlayer) || !PlayerIsTargetable(targetPlayer));
+                    bool invalidTarget = playersInSight == null || !playersInSight.Contains(targetPlayer) || !PlayerIsTargetable(targetPlayer);
                     if (invalidTarget)
                     {
                         if (targetPlayer == null) // no target
@@ -470,7 +467,7 @@ namespace BaldiPlus
                             // When the current target has left sight but others are still visible,
                             // the old target is excluded from the nearest-player search below so a
                             // new one is chosen.
-                            if (playersInLoS.Length > 1)
+                            if (playersInLoS.Any(player => player != targetPlayer))
                             {
                                 visibleAttackCandidate = true;
                                 seenPlayerCache = targetPlayer;

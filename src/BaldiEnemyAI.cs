@@ -388,7 +388,7 @@ public partial class BaldiEnemyAI : EnemyAI
 
 			if (currentState == State.Praising) {
 				PlayerControllerB[] playersInPraise = GetAllPlayersInLineOfSight(360, viewRange, eye, 0.3f);
-				if (currentState == State.Attacking && (playersInPraise == null || !playersInPraise.Contains(targetPlayer) || !PlayerIsTargetable(targetPlayer))) {
+				if (playersInPraise == null || !playersInPraise.Contains(targetPlayer) || !PlayerIsTargetable(targetPlayer)) {
 					if (targetPlayer == null) {
 						praiseExitState = State.Roaming;
 					} else {
@@ -420,7 +420,7 @@ public partial class BaldiEnemyAI : EnemyAI
 					// player has gone out of his vision
 					else if (!playersInSight.Contains(targetPlayer) || !PlayerIsTargetable(targetPlayer)) {
 						// if theres another target
-						if (playersInSight.Length > 1) {
+						if (playersInSight.Any(player => player != targetPlayer)) {
 							usePlayerInSight = true;
 							oldTarget = targetPlayer;
 						} else {
