@@ -188,7 +188,7 @@ namespace BaldiPlus
             slapCooldown = slapInterval;
             agent.speed = 0;
 
-            int clipToPlay = UnityEngine.Random.RandomRangeInt(0, aud_praise.Length);
+            int clipToPlay = UnityEngine.Random.Range(0, aud_praise.Length);
             PlayPraiseSequenceClientRpc(clipToPlay);
 
             // When a praise comes during a praise, the running wait is stopped so only the newest

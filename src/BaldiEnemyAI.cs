@@ -155,7 +155,7 @@ public partial class BaldiEnemyAI : EnemyAI
 		currentMoveTime = 0;
 		slapCooldown = slapInterval;
 		agent.speed = 0;
-		int clip = Random.RandomRangeInt(0, aud_praise.Length);
+		int clip = Random.Range(0, aud_praise.Length);
 		PlayPraiseSequenceClientRpc(clip);
 		// The running praise coroutine is stopped before being replaced, so a repeat praise
 		// restarts the full praiseLength.
