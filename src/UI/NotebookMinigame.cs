@@ -183,7 +183,7 @@ namespace BaldiPlus.UI
                     // Keys are looked up by the character on the current layout, so digits and '-'
                     // follow the user's keyboard layout.
                     if (
-                        ((KeyControl)Keyboard.current.FindKeyOnCurrentKeyboardLayout(key))
+                        Keyboard.current.FindKeyOnCurrentKeyboardLayout(key)
                             .wasPressedThisFrame
                     )
                     {
