@@ -365,8 +365,6 @@ public partial class BaldiEnemyAI : EnemyAI
 			if (!PlayerIsTargetable(player)) continue;
 			bool LOS1 = player.HasLineOfSightToPosition(transform.position + Vector3.up * 0.6f);
 			bool LOS2 = player.HasLineOfSightToPosition(transform.position + Vector3.up * 1.3f + transform.right * -0.7f);
-			bool LOS3 = player.HasLineOfSightToPosition(transform.position + Vector3.up * 1.3f + transform.right * 0.7f);
-			bool LOS4 = player.HasLineOfSightToPosition(transform.position + Vector3.up * 2);
 
 			// The 0.3 distance is compared squared to avoid a square root.
 			bool playerFarEnough = (player.gameplayCamera.transform.position - eye.position).sqrMagnitude > 0.3f * 0.3f;

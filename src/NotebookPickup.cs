@@ -68,7 +68,6 @@ namespace BaldiPlus
         
         private void SetQuestions()
         {
-        	string[] serializedQuestions = new string[3];
         	for (int i = 0; i < 3; i++)
         	{
         		int num1 = Random.Range(0, 10);
@@ -76,7 +75,6 @@ namespace BaldiPlus
         		Operators @operator = (Operators)Random.Range(0, 2);
         		QuestionObject q = new QuestionObject(num1, num2, @operator);
         		questions[i] = q;
-        		serializedQuestions[i] = q.SerializeQuestion();
         	}
         	
         	SetQuestionsClientRpc(questions);
