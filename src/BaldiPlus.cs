@@ -69,8 +69,7 @@ public class BaldiPlus : BaseUnityPlugin {
         }
 
         //credits
-        GameObject creditsp = Assets.LoadAsset<GameObject>($"{BaseAssetPath}UIAssets/CompanyCreditsPopup.prefab");
-        creditsCounterPrefab = creditsp;
+        creditsCounterPrefab = Assets.LoadAsset<GameObject>($"{BaseAssetPath}UIAssets/CompanyCreditsPopup.prefab");
 
         Patch();
 
@@ -112,8 +111,7 @@ public class BaldiPlus : BaseUnityPlugin {
         else
             return null;
 
-        PlayerControllerB returnPlayerScript = StartOfRound.Instance.allPlayerScripts[playerObjIndex];
-        return returnPlayerScript;
+        return StartOfRound.Instance.allPlayerScripts[playerObjIndex];
     }
 
 }

@@ -36,9 +36,8 @@ namespace BaldiPlus.Patches
         [HarmonyPostfix]
         public static void CancelStaminaRegen(PlayerControllerB __instance, float __state)
         {
-            bool disable = NotebookMinigame.disableStaminaRegen;
             // Only increases are reverted, so stamina can still fall while the notebook is open.
-            if (disable && NotebookMinigame.inMinigame && __state < __instance.sprintMeter)
+            if (NotebookMinigame.disableStaminaRegen && NotebookMinigame.inMinigame && __state < __instance.sprintMeter)
             {
                 __instance.sprintMeter = __state;
             }

@@ -210,7 +210,6 @@ namespace BaldiPlus.UI
 
         private bool WasKeyPressed(string control)
         {
-            string notExisting = "Tried to see if the control " + control + " was pressed, but it doesn't exist!";
             switch (control)
             {
                 case "exit":
@@ -220,7 +219,7 @@ namespace BaldiPlus.UI
                 case "clear":
                     return InputUtilsCompat.input_nb_clear.triggered;
                 default:
-                    BaldiPlus.Logger.LogWarning(notExisting);
+                    BaldiPlus.Logger.LogWarning("Tried to see if the control " + control + " was pressed, but it doesn't exist!");
                     return false;
             }
 
