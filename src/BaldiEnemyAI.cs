@@ -359,7 +359,7 @@ public partial class BaldiEnemyAI : EnemyAI
 
 	private bool VisibleByAnyPlayer()
 	{
-		bool t = false;
+		bool seen = false;
 		foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
 		{
 			if (!PlayerIsTargetable(player)) continue;
@@ -372,10 +372,10 @@ public partial class BaldiEnemyAI : EnemyAI
 			// A player counts as seeing Baldi if either of the first two points is in line of
 			// sight and their camera is more than 0.3 units from the eye.
 			if ((LOS1 || LOS2) && playerFarEnough) {
-				t = true;
+				seen = true;
 			}
 		}
-		return t;
+		return seen;
 	}
 
 	public override void DoAIInterval()
@@ -401,12 +401,12 @@ public partial class BaldiEnemyAI : EnemyAI
 
 			// Targeting
 			if (IsAngry) {
-				float cont = viewAngle;
+				float sightAngle = viewAngle;
 				if (currentState == State.Roaming) {
 					// Roaming narrows the view cone. Example: 135 / 1.3 ≈ 104 degrees.
-					cont /= 1.3f;
+					sightAngle /= 1.3f;
 				}
-				PlayerControllerB[] playersInSight = GetAllPlayersInLineOfSight(cont, viewRange, eye, 0.3f);
+				PlayerControllerB[] playersInSight = GetAllPlayersInLineOfSight(sightAngle, viewRange, eye, 0.3f);
 
 				// Picking targets
 				PlayerControllerB oldTarget = null;
